@@ -125,7 +125,7 @@ namespace ValdeNix.ZenmeLioWoWAddonManagerUpdater.Console
                                 task.StopTask();
 
                                 AnsiConsole.MarkupLine("[green]Update successfully completed.[/]");
-                                Task.Delay(1500);
+                                Task.Delay(1500).Wait();
                                 break;
                         }
                     });
