@@ -138,7 +138,7 @@ namespace ValdeNix.ZenmeLioWoWAddonManagerUpdater.Console
             // Error text is printed only after the screen is cleared, so it stays visible rather
             // than being overwritten by the progress display.
             if (updateStatus.Status == AppUpdateStatus.EUpdateStatus.Error)
-                AnsiConsole.MarkupLine($"[red][[Error:]][/] {updateStatus.Error}");
+                AnsiConsole.MarkupLine($"[red][[Error:]][/] {Markup.Escape(updateStatus.Error)}");
 
             // The add-on manager is started whether or not the update reported an error, but only
             // when the "addon-manager" argument is passed and the executable exists in the working
